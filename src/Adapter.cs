@@ -7,6 +7,7 @@ using System.Text;
 using TwinCAT.Ads;
 using System.Threading;
 using System.IO;
+using System.Diagnostics;
 
 namespace Awesome
 {

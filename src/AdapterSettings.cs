@@ -30,6 +30,7 @@ namespace Awesome
 		internal static string ErrorLogPath = Path.Combine(RootDirectory, "Log.txt");
 		internal static string SettingsPath = Path.Combine(RootDirectory, "Settings.xml");
 		private static AdapterSettings _instance;
+		private string _serverHost;
 
 		public AdapterSettings()
 		{
@@ -104,6 +105,20 @@ namespace Awesome
 
 		public string LocalVisu { get; set; }
 
+		/// <summary>
+		/// Host name or address of the server. When set it replaces Constants.AnyVizServerHost;
+		/// unset keeps the built-in host.
+		/// </summary>
+		public string ServerHost
+		{
+			get { return _serverHost; }
+			set
+			{
+				_serverHost = value;
+				if (!string.IsNullOrEmpty(value)) { Constants.AnyVizServerHost = value; }
+			}
+		}
+
 		public static AdapterSettings Instance
 		{
 			get
@@ -162,8 +177,8 @@ namespace Awesome
 		private static string GetStorageDirectory()
 		{
 			string fullName = Assembly.GetExecutingAssembly().GetName().CodeBase;
-			// CodeBase is a file URI; stripping the scheme gives a local path.
-			var fileInfo = new FileInfo(fullName.Replace("file:///", ""));
+			// CodeBase is a file URI; its local path is the executable's.
+			var fileInfo = new FileInfo(new Uri(fullName).LocalPath);
 			return fileInfo.Directory.FullName;
 		}
 

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using Awesome.Data;
 using System.Globalization;
-using Awesome.Transport;
 
 namespace Awesome
 {

@@ -169,15 +169,15 @@ namespace Awesome.Communication
             {
                 if (IsSinglePartMessage)
                 {
-                    writer.Write((byte)MessageTransactionType.SinglePartMessage);
+                    writer.Write((byte)MessageTransactionType.SingleMessage);
                 }
                 else if (i == messageCount - 1)
                 {
-                    writer.Write((byte)MessageTransactionType.EndMessage);
+                    writer.Write((byte)MessageTransactionType.EndPart);
                 }
                 else
                 {
-                    writer.Write((byte)MessageTransactionType.MiddleMessage);
+                    writer.Write((byte)MessageTransactionType.Part);
                 }
 
                 writer.Write((byte)MessageType);

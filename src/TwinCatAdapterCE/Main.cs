@@ -573,6 +573,28 @@ namespace TwinCatAdapterCE
             // The form starts hidden; base.OnLoad is not called, so Load handlers do not run.
             Hide();
         }
+
+        protected override void SetVisibleCore(bool value)
+        {
+            // Application.Run shows the form, and under Mono Hide() in OnLoad can't undo that; so
+            // the first show only creates the window, and the form starts hidden.
+            if (!IsHandleCreated)
+            {
+                CreateHandle();
+                value = false;
+            }
+            base.SetVisibleCore(value);
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            // Application.Exit closes the form too, and OnClosing's cancel would stop Exit.
+            if (e.CloseReason == CloseReason.ApplicationExitCall)
+            {
+                e.Cancel = false;
+            }
+            base.OnFormClosing(e);
+        }
          
         protected override void OnClosed(EventArgs e)
         {
@@ -741,7 +763,7 @@ namespace TwinCatAdapterCE
 
         private void btnBrowseDirectory_Click(object sender, EventArgs e)
         {
-            var dialog = new Awesome.FolderBrowserDialog();
+            var dialog = new System.Windows.Forms.FolderBrowserDialog();
             var result = dialog.ShowDialog();
 
             if (result == DialogResult.OK)

@@ -572,7 +572,7 @@ namespace Awesome.Communication.Client
           SetSystemTime(ref st);
       }
 
-      private struct PendingHttpRequest
+      internal struct PendingHttpRequest
       {
           public uint MessageNumber;
       }
@@ -600,7 +600,7 @@ namespace Awesome.Communication.Client
           }
       }
 
-      private void SendHttpError(PendingHttpRequest state, Exception responseEx)
+      internal void SendHttpError(PendingHttpRequest state, Exception responseEx)
       {
           try
           {
@@ -615,7 +615,7 @@ namespace Awesome.Communication.Client
           }
       }
 
-      private void SendHttpResponse(HttpWebResponse response, PendingHttpRequest state)
+      internal void SendHttpResponse(HttpWebResponse response, PendingHttpRequest state)
       {
           try
           {
@@ -669,9 +669,9 @@ namespace Awesome.Communication.Client
           responseMessage.MessageNumber = number;
           responseMessage.Data = new ArraySegment<byte>(data, 0, length);
           if (isStart)
-              responseMessage.Flags |= HttpPartFlags.Start;
+              responseMessage.Flags |= HttpPartFlags.StartMessage;
           if (isEnd)
-              responseMessage.Flags |= HttpPartFlags.End;
+              responseMessage.Flags |= HttpPartFlags.EndMessage;
 
           Send(responseMessage);
       }

@@ -19,24 +19,24 @@ namespace Awesome.Communication.Messages
 
         public Boolean IsPasswordRequest
         {
-            get { return (Type & AuthentificationMessageType.InfoFragment) == AuthentificationMessageType.PasswordRequired; }
+            get { return (Type & AuthentificationMessageType.FlagMessageType) == AuthentificationMessageType.PasswordRequired; }
         }
 
         public Boolean IsPasswordTransfer
         {
-            get { return (Type & AuthentificationMessageType.InfoFragment) == AuthentificationMessageType.SendPassword; }
+            get { return (Type & AuthentificationMessageType.FlagMessageType) == AuthentificationMessageType.SendPassword; }
         }
 
         public Boolean IsPasswordIncorrect
         {
-            get { return (Type & AuthentificationMessageType.InfoFragment) == AuthentificationMessageType.PasswordIncorrect; }
+            get { return (Type & AuthentificationMessageType.FlagMessageType) == AuthentificationMessageType.PasswordIncorrect; }
         }
 
         public String Algorithm
         {
             get
             {
-                if ((Type & AuthentificationMessageType.AlgorithmFragment) != AuthentificationMessageType.Algorithm_SHA256)
+                if ((Type & AuthentificationMessageType.FlagAlgorithm) != AuthentificationMessageType.SHA256)
                     return Algorithm_SHA1;
 
                 return Algorithm_SHA256;                
@@ -47,7 +47,7 @@ namespace Awesome.Communication.Messages
         {
             get
             {
-                if ((Type & AuthentificationMessageType.AlgorithmFragment) != AuthentificationMessageType.Algorithm_SHA256)
+                if ((Type & AuthentificationMessageType.FlagAlgorithm) != AuthentificationMessageType.SHA256)
                     return Algorithm_SHA1_Length;
 
                 return Algorithm_SHA256_Length;
@@ -58,7 +58,7 @@ namespace Awesome.Communication.Messages
         {
             var msg = new AuthentificationMessage { Type = AuthentificationMessageType.PasswordRequired };
             if (algorithm == Algorithm_SHA256)
-                msg.Type |= AuthentificationMessageType.Algorithm_SHA256;
+                msg.Type |= AuthentificationMessageType.SHA256;
             
             channel.Send(msg);
         }
@@ -67,7 +67,7 @@ namespace Awesome.Communication.Messages
         {
             var msg = new AuthentificationMessage { Type = AuthentificationMessageType.PasswordIncorrect };
             if (algorithm == Algorithm_SHA256)
-                msg.Type |= AuthentificationMessageType.Algorithm_SHA256;
+                msg.Type |= AuthentificationMessageType.SHA256;
             
             channel.Send(msg);
         }
@@ -76,7 +76,7 @@ namespace Awesome.Communication.Messages
         {
             var msg = new AuthentificationMessage { Type = AuthentificationMessageType.SendPassword };
             if (algorithm == Algorithm_SHA256)
-                msg.Type |= AuthentificationMessageType.Algorithm_SHA256;
+                msg.Type |= AuthentificationMessageType.SHA256;
 
             using (var stream = new MemoryStream(Algorithm_SHA1_Length + 16))
             using (var hasher = HashAlgorithm.Create(algorithm))

@@ -6,18 +6,6 @@ using Awesome.Communication.Messages;
 namespace Awesome.Communication.Messages
 {
     #region Request Message
-    public enum FileRequestType : byte
-    {
-        Browse = 0,
-        Upload,
-        Download,
-        CancelUpload,
-        CancelDownload,
-        Rename,
-        Delete,
-        CreateFolder
-    }
-
     public class FileRequestMessage : FileMessage
     {
       private static ushort NextIndex;

@@ -15,14 +15,14 @@ namespace Awesome.Communication.Messages
         {
             get
             {
-                return (Flags & FileTransferFlags.IsStart) == FileTransferFlags.IsStart;
+                return (Flags & FileTransferFlags.StartMessage) == FileTransferFlags.StartMessage;
             }
             set
             {
                 if (value)
-                    Flags |= FileTransferFlags.IsStart;
+                    Flags |= FileTransferFlags.StartMessage;
                 else
-                    Flags &= (~FileTransferFlags.IsStart);
+                    Flags &= (~FileTransferFlags.StartMessage);
             }
         }
 
@@ -30,14 +30,14 @@ namespace Awesome.Communication.Messages
         {
             get
             {
-               return (Flags & FileTransferFlags.IsEnd) == FileTransferFlags.IsEnd; 
+               return (Flags & FileTransferFlags.EndMessage) == FileTransferFlags.EndMessage; 
             }
             set
             {
                 if (value)
-                    Flags |= FileTransferFlags.IsEnd;
+                    Flags |= FileTransferFlags.EndMessage;
                 else
-                    Flags &= (~FileTransferFlags.IsEnd);
+                    Flags &= (~FileTransferFlags.EndMessage);
             }
         }
 

@@ -8,6 +8,9 @@ using System.IO;
 
 namespace Awesome.Communication.Messages
 {
+	// Inside the namespace, so that Data names Awesome.Data and not Awesome.Communication.Data.
+	using Data = Awesome.Data;
+
 	public class TagDefinitionMessage : Message
 	{
 		public List<Data.TagDefinition> TagDefinitions = new List<Data.TagDefinition>();

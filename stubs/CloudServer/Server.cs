@@ -29,14 +29,17 @@ namespace CloudServer
         private readonly bool _askPassword;
         private readonly TcpListener _listener;
         private readonly TextWriter _output;
+        private readonly int _pingInterval;
         private Timer _pingTimer;
         private Connection _connection;
         private uint _nextHttpNumber = 1;
         private List<TagDefinition> _tags = new List<TagDefinition>();
 
         /// <param name="password">The adapter's password; empty asks for none.</param>
-        public Server(string password, int port, TextWriter output)
+        /// <param name="pingInterval">Milliseconds between pings; Timeout.Infinite sends none.</param>
+        public Server(string password, int port, TextWriter output, int pingInterval = PingInterval)
         {
+            _pingInterval = pingInterval;
             _askPassword = !string.IsNullOrEmpty(password);
             _passwordHash = Connector.EncryptPassword(password);
             _listener = new TcpListener(IPAddress.Loopback, port);
@@ -47,7 +50,7 @@ namespace CloudServer
         {
             _listener.Start();
             _listener.BeginAcceptSocket(OnAccept, null);
-            _pingTimer = new Timer(Ping, null, PingInterval, PingInterval);
+            _pingTimer = new Timer(Ping, null, _pingInterval, _pingInterval);
             Print("Listening on {0}", _listener.LocalEndpoint);
         }
 

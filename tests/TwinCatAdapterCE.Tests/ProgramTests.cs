@@ -18,10 +18,10 @@ namespace TwinCatAdapterCE.Tests
         [Fact]
         public void ASecondInstanceFindsTheMutexTaken()
         {
-            var first = Program.CreateMutex(IntPtr.Zero, true, "AnyVizAdapterTest");
+            var first = Program.CreateMutex(IntPtr.Zero, true, "AdapterTest");
             Assert.Equal(0, Marshal.GetLastWin32Error());
 
-            Program.CreateMutex(IntPtr.Zero, true, "AnyVizAdapterTest");
+            Program.CreateMutex(IntPtr.Zero, true, "AdapterTest");
             Assert.Equal(183, Marshal.GetLastWin32Error());
 
             Assert.True(Program.ReleaseMutex(first));

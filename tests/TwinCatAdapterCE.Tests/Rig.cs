@@ -137,9 +137,9 @@ namespace TwinCatAdapterCE.Tests
                 Server = StartServer(serverPassword, 9000, Output);
         }
 
-        public static Server StartServer(string password, int port, TextWriter output)
+        public static Server StartServer(string password, int port, TextWriter output, int pingInterval = 30000)
         {
-            var server = new Server(password, port, output);
+            var server = new Server(password, port, output, pingInterval);
             server.Start();
             return server;
         }
@@ -182,6 +182,14 @@ namespace TwinCatAdapterCE.Tests
                 Adapter.Stop();
             if (Server != null)
                 Server.Stop();
+            try
+            {
+                Directory.Delete(DataDirectory, true);
+            }
+            catch (IOException)
+            {
+                // a file still open; the folder stays in the temp directory
+            }
         }
     }
 }

@@ -20,10 +20,11 @@ namespace TwinCatAdapterCE.Tests
     public class ServerTests
     {
         [Fact]
-        public void HelloCarriesTheAdapterAndItReconnectsWhenTheServerIsBack()
+        public void HelloCarriesTheAdapterAndItReconnectsWhenTheServerIsBackOrSilentForAMinute()
         {
-            using (var rig = new Rig())
+            using (var rig = new Rig(withServer: false))
             {
+                rig.Server = Rig.StartServer("secret", 9000, rig.Output, Timeout.Infinite);
                 AdapterSettings.Instance.LocalVisu = "localhost:8080;127.0.0.1:8081/visu";
                 rig.StartAdapter(Rig.PasswordHash);
                 Assert.Matches("^Hello: project 123, MAC ([0-9A-F]{2}-){5}[0-9A-F]{2}, connector Beckhoff 1.0.0.0, vendor Beckhoff, " +
@@ -32,10 +33,15 @@ namespace TwinCatAdapterCE.Tests
 
                 rig.Server.Stop();
                 Rig.WaitUntil(() => !rig.Adapter.Connected);
-                rig.Server = Rig.StartServer("secret", 9000, rig.Output);
+                rig.Server = Rig.StartServer("secret", 9000, rig.Output, Timeout.Infinite);
                 rig.Output.WaitFor("Hello:");
                 rig.Output.WaitFor("Symbols (");
                 Assert.True(rig.Adapter.Connected && rig.Adapter.Authentificated);
+
+                Thread.Sleep(55000);
+                Assert.Equal("", rig.Output.Rest());
+                rig.Output.WaitFor("Adapter disconnected", 10);
+                rig.Output.WaitFor("Hello:");
             }
         }
 

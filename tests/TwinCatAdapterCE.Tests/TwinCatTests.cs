@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Awesome;
 using Xunit;
 
@@ -83,10 +83,10 @@ namespace TwinCatAdapterCE.Tests
         }
 
         [Fact]
-        public void ConfiguredTagsAreReadOnceThenFollowThePlcAndAMissingOneIsLogged()
+        public void ConfiguredTagsAreReadOnceThenFollowThePlcAndMissingOnesAreLogged()
         {
-            var log = new List<string>();
-            EventHandler<LogEventArgs> listener = (sender, e) => log.Add(e.ToString());
+            var log = new ConcurrentQueue<string>();
+            EventHandler<LogEventArgs> listener = (sender, e) => log.Enqueue(e.ToString());
             Log.OnLog += listener;
             try
             {
@@ -102,6 +102,10 @@ namespace TwinCatAdapterCE.Tests
 
                     rig.EditPlc("Value=\"42\"", "Value=\"43\"");
                     Assert.EndsWith("TagValues: MAIN.nLevel=43", rig.Output.WaitFor("TagValues:", 3));
+
+                    rig.EditPlc("<Symbol Name=\"MAIN.sText\"", "<Symbol Name=\"MAIN.sRenamed\"");
+                    Rig.WaitUntil(() => adapter.RegisteredTagCount == 2);
+                    Assert.Contains(log, line => line.Contains("WARN  Registration for MAIN.sText got invalid"));
                 }
             }
             finally

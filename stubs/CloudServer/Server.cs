@@ -342,14 +342,7 @@ namespace CloudServer
         /// </summary>
         protected override KeyExchangeResult PerformKeyExchange()
         {
-            var version = new byte[4];
-            for (int read = 0; read < version.Length; )
-            {
-                int count = _socket.Receive(version, read, version.Length - read, SocketFlags.None);
-                if (count == 0)
-                    throw new SocketException((int)SocketError.ConnectionReset);
-                read += count;
-            }
+            DefaultKeyExchange.Receive(_socket, 4);
             return DefaultKeyExchange.Perform(_socket);
         }
 

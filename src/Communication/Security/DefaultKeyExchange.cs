@@ -50,7 +50,7 @@ namespace Awesome.Communication.Security
             return result;
         }
 
-        private static byte[] Receive(Socket socket, int length)
+        internal static byte[] Receive(Socket socket, int length)
         {
             var buffer = new byte[length];
             int received = 0;

@@ -10,6 +10,9 @@ namespace Awesome.Controls
             Multiline = true;
             Dock = DockStyle.Fill;
             ReadOnly = true;
+            // Made now, as Mono makes none for a control that is not shown: without it lines from
+            // other threads would not be passed on to this one.
+            CreateHandle();
             Log.OnLog += Log_OnLog;
         }
 

@@ -88,6 +88,7 @@ namespace TwinCatAdapterCE.Tests
         public void DebugArgumentWritesEveryLogLineToDebugTxt()
         {
             var path = (string)typeof(Program).GetField("DebugOutputPath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             typeof(Program).GetMethod("EnableDebugLogging", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "debug" } });
 
             Log.Debug("debug line {0}", 1);

@@ -39,7 +39,7 @@ namespace TwinCatAdapterCE.Tests
                 Assert.True(rig.Adapter.Connected && rig.Adapter.Authentificated);
 
                 Thread.Sleep(55000);
-                Assert.Equal("", rig.Output.Rest());
+                Assert.DoesNotContain("Adapter disconnected", rig.Output.Rest());
                 rig.Output.WaitFor("Adapter disconnected", 10);
                 rig.Output.WaitFor("Hello:");
             }

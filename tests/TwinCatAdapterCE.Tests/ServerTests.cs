@@ -61,7 +61,7 @@ namespace TwinCatAdapterCE.Tests
                 var adapter = rig.StartAdapter(null);
                 rig.Output.WaitFor("Symbols (");
                 Assert.True(adapter.Authentificated);
-                Assert.DoesNotContain("Authentification", rig.Output.ToString());
+                Assert.False(rig.Output.ToString().Contains("Authentification"), rig.Output.ToString());
             }
         }
 

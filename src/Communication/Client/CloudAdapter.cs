@@ -279,15 +279,15 @@ namespace Awesome.Communication.Client
                 _numberOfConnectionAttempts = 0;
                 LoggedValuePersistor.Stop();
                 Log.Info("Successfully connected to server");
+                // Set before Hello: the server's answer may be handled before SendHello returns.
+                Authentificated = _password == null;
                 SendHello();
                 if (_password == null)
                 {
-                    Authentificated = true;
                     OnConnectionReady();
                 }
                 else
                 {
-                    Authentificated = false;
                     AuthentificationMessage.SendRequest(this, AuthAlgorithm);
                 }
             }

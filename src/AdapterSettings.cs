@@ -106,7 +106,7 @@ namespace Awesome
 		public string LocalVisu { get; set; }
 
 		/// <summary>
-		/// Host name or address of the server. When set it replaces Constants.AnyVizServerHost;
+		/// Host name or address of the server. When set it replaces the built-in host in Constants;
 		/// unset keeps the built-in host.
 		/// </summary>
 		public string ServerHost

@@ -23,7 +23,7 @@ namespace CloudServer
     public class Server
     {
         private const string AuthAlgorithm = "SHA1";
-        private const int PingInterval = 30000;
+        public const int PingInterval = 30000;
 
         private readonly byte[] _passwordHash;
         private readonly bool _askPassword;

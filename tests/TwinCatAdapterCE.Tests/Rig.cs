@@ -137,7 +137,7 @@ namespace TwinCatAdapterCE.Tests
                 Server = StartServer(serverPassword, 9000, Output);
         }
 
-        public static Server StartServer(string password, int port, TextWriter output, int pingInterval = 30000)
+        public static Server StartServer(string password, int port, TextWriter output, int pingInterval = Server.PingInterval)
         {
             var server = new Server(password, port, output, pingInterval);
             server.Start();

@@ -73,15 +73,17 @@ namespace TwinCatAdapterCE.Tests
                 var adapter = rig.Connect();
                 rig.Server.Execute("tags MAIN.nLevel:Int16:ChangeLogging MAIN.fTemp:Float:DeltaLogging:0.5");
                 var backupFile = Path.Combine(rig.DataDirectory, "TagConfigBackUp.xml");
-                Rig.WaitUntil(() => adapter.RegisteredTagCount == 2 && File.Exists(backupFile));
-                var backup = File.ReadAllText(backupFile);
+                Func<string> readBackup = () => File.Exists(backupFile) ? File.ReadAllText(backupFile) : "";
+                Rig.WaitUntil(() => adapter.RegisteredTagCount == 2 && readBackup().Contains("</TagConfigBackUp>"));
+                var backup = readBackup();
                 Assert.Contains("<SymbolOrFormula>MAIN.fTemp</SymbolOrFormula>", backup);
                 Assert.Contains("<LogType>DeltaLogging</LogType>", backup);
                 Assert.Contains("<LogValue>0.5</LogValue>", backup);
 
                 rig.Server.Execute("tags MAIN.bPump:Bool");
                 Rig.WaitUntil(() => adapter.RegisteredTagCount == 1 && adapter.NumberOfTags == 1);
-                Rig.WaitUntil(() => !File.ReadAllText(backupFile).Contains("MAIN.fTemp"));
+                Rig.WaitUntil(() => readBackup().Contains("MAIN.bPump</SymbolOrFormula>") && readBackup().Contains("</TagConfigBackUp>"));
+                Assert.DoesNotContain("MAIN.fTemp", readBackup());
             }
         }
 

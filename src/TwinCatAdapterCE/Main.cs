@@ -577,10 +577,11 @@ namespace TwinCatAdapterCE
         protected override void SetVisibleCore(bool value)
         {
             // Application.Run shows the form, and under Mono Hide() in OnLoad can't undo that; so
-            // the first show only creates the window, and the form starts hidden.
+            // the first show goes through and is undone at once, and the form starts hidden. A window
+            // that was never shown would keep Mono's message loop busy.
             if (!IsHandleCreated)
             {
-                CreateHandle();
+                base.SetVisibleCore(true);
                 value = false;
             }
             base.SetVisibleCore(value);

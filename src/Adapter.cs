@@ -200,7 +200,7 @@ namespace Awesome
                 TcMonitorTimer.Dispose();
             }
             base.Stop();
-            if (TcClient.IsConnected)
+            if (!TcClient.Disposed)
                 StopTwinCatCommunication();
         }
         /// <summary>
@@ -369,8 +369,12 @@ namespace Awesome
             {
                 // The timer is a one-shot that gets re-armed in finally, even after an error. This
                 // way two checks never run at the same time. It starts TC_MONITOR_INTERVAL, 10 s,
-                // after the constructor.
-                TcMonitorTimer.Change(TC_MONITOR_INTERVAL, Timeout.Infinite);
+                // after the constructor. Stop may have disposed it while this check ran.
+                try
+                {
+                    TcMonitorTimer.Change(TC_MONITOR_INTERVAL, Timeout.Infinite);
+                }
+                catch (ObjectDisposedException) { }
             }
         }
         #endregion
@@ -395,7 +399,7 @@ namespace Awesome
 
                 var symbols = SymbolLoader.GetSymbols(true);
                 Log.Info("Sending Symbols from TcAdsSymbolInfoCollection with {0} symbols", symbols.Count);
-                return GetSymbols(symbols, FilterSymbols);
+                return new List<ConnectorSymbol>(GetSymbols(symbols, FilterSymbols));
             }
             catch (Exception ex)
             {
@@ -867,18 +871,24 @@ namespace Awesome
                         foreach (var item in lastError)
                             writer.WriteLine(item);
                     }
-                    if (LogTimer != null)
-                    {
-                        LogTimer.Dispose();
-                        // The timer is cleared while the lock is held, so the next log entry
-                        // starts a new delayed write.
-                        LogTimer = null;
-                    }
                 }
             }
             catch (Exception ex)
             {
                 Log.Error("Error writing log", ex);
+            }
+            finally
+            {
+                lock (lastError)
+                {
+                    if (LogTimer != null)
+                    {
+                        LogTimer.Dispose();
+                        // The timer is cleared while the lock is held, also after a failed write,
+                        // so the next log entry starts a new delayed write.
+                        LogTimer = null;
+                    }
+                }
             }
         }
 

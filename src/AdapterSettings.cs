@@ -228,7 +228,7 @@ namespace Awesome
 			var match = Regex.Match(input, @"(?'project'\d+)@(?'portal'\w+)");
 			if (match.Success)
 			{
-				ProjectId = int.Parse(match.Groups["project"].Value);
+				ProjectId = ParseProjectId(match.Groups["project"].Value);
 				CustomerPortalId = match.Groups["portal"].Value;
 			}
 			else

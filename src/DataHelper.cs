@@ -134,7 +134,7 @@ namespace Awesome
 
                 case DataType.JsonNum:
                     if (value == null) return StringEmptyBytes;
-                    string jsonNumber = Convert.ToDouble(value).ToString(CultureInfo.InvariantCulture);
+                    string jsonNumber = Convert.ToDouble(value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
                     return Encoding.UTF8.GetBytes(jsonNumber);
                 case DataType.JsonString:
                     return Encoding.UTF8.GetBytes(value as string ?? "");
@@ -146,18 +146,22 @@ namespace Awesome
             throw new Exception("Unknown DataType");
         }
 
-        static object BoxValue(object value, double minValue, double maxValue)
+        /// <summary>
+        /// Clamps the value to the type's range. The bounds come back in their own type and a 64-bit
+        /// integer in range comes back as it is, since a double can't hold every one of them.
+        /// </summary>
+        static object BoxValue(object value, object minValue, object maxValue)
         {
             double doubleValue = Convert.ToDouble(value);
-            if (doubleValue < minValue)
+            if (doubleValue < Convert.ToDouble(minValue))
             {
                 return minValue;
             }
-            else if (doubleValue > maxValue)
+            else if (doubleValue > Convert.ToDouble(maxValue))
             {
                 return maxValue;
             }
-            return doubleValue;
+            return value is long || value is ulong ? value : doubleValue;
         }
     }
 }

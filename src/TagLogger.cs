@@ -98,6 +98,8 @@ namespace Awesome
 			{
 				lock (this)
 				{
+					// StopLogging or Dispose may have stopped the timer while this call waited.
+					if (_periodTimer == null) { return; }
 					_lastLogged = GetLogTime();
 					PersistValue(_currentValue, _lastLogged.Value);
 					StopTimer();
@@ -150,20 +152,27 @@ namespace Awesome
 
 		public override void StopLogging()
 		{
-			// Flushes first, then resets so the next update counts as new.
-			LogCurrentValue();
-			StopTimer();
-			_currentValue = null;
-			_lastLogged = null;
-			base.StopLogging();
+			// Flushes first, then resets so the next update counts as new. The lock keeps a
+			// pending timer call out until then.
+			lock (this)
+			{
+				LogCurrentValue();
+				StopTimer();
+				_currentValue = null;
+				_lastLogged = null;
+				base.StopLogging();
+			}
 		}
 
 		public override void Dispose()
 		{
 			// Flushes before base.Dispose clears PersistValue.
-			LogCurrentValue();
-			StopTimer();
-			base.Dispose();
+			lock (this)
+			{
+				LogCurrentValue();
+				StopTimer();
+				base.Dispose();
+			}
 		}
 	}
 

@@ -26,15 +26,18 @@ namespace Awesome.Communication
             {
                 string hexString = "";
 
-                int length = BitConverter.ToInt32(adapterInfoBytes, 400);
+                // The structure starts with a pointer, so in a 64-bit process the length and the
+                // address lie 4 bytes further on.
+                int offset = 400 + IntPtr.Size - 4;
+                int length = BitConverter.ToInt32(adapterInfoBytes, offset);
 
-                hexString = BitConverter.ToString(adapterInfoBytes, 404, length);
+                hexString = BitConverter.ToString(adapterInfoBytes, offset + 4, length);
                 hexString = hexString.Replace("-", ":");
 
                 var r = new byte[length];
                 for (int i = 0; i < length; i++)
                 {
-                    r[i] = adapterInfoBytes[i + 404];
+                    r[i] = adapterInfoBytes[i + offset + 4];
                 }
                 return r;
             }

@@ -161,7 +161,8 @@ namespace Awesome.Helper
 
         private void SetRequestHeader(HttpWebRequest request, KeyValuePair<string, string> header)
         {
-            switch (header.Key)
+            // Header names are case-insensitive; the labels below are in their usual spelling.
+            switch (CultureInfo.InvariantCulture.TextInfo.ToTitleCase(header.Key.ToLowerInvariant()))
             {
                 case "Accept":
                     request.Accept = header.Value;

@@ -9,10 +9,11 @@
 
 #define ERROR_BUFFER_OVERFLOW 111
 #define ERROR_NO_DATA 232
-/* The size of one IP_ADAPTER_INFO and the offsets of its AddressLength and Address fields. */
-#define ADAPTER_INFO_SIZE 640
-#define ADDRESS_LENGTH_OFFSET 400
-#define ADDRESS_OFFSET 404
+/* The size of one IP_ADAPTER_INFO and the offsets of its AddressLength and Address fields, which
+   follow the Next pointer, ComboIndex, AdapterName[260] and Description[132]. */
+#define ADAPTER_INFO_SIZE 704
+#define ADDRESS_LENGTH_OFFSET (sizeof(void *) + 4 + 260 + 132)
+#define ADDRESS_OFFSET (ADDRESS_LENGTH_OFFSET + 4)
 
 int GetAdaptersInfo(unsigned char *info, uint32_t *size)
 {

@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Awesome;
 using Awesome.Communication;
 using Awesome.Communication.Messages;
 using Awesome.Communication.Security;
+using Awesome.Data;
+using Awesome.Helper;
 using Xunit;
 
 namespace TwinCatAdapterCE.Tests
@@ -66,6 +71,29 @@ namespace TwinCatAdapterCE.Tests
             Assert.Null(browse.Files[1].LastWriteTime);
             Assert.Equal(0ul, browse.Files[1].Size);
             Assert.Equal(5000000000ul, browse.Files[2].Size);
+        }
+
+        [Fact]
+        public void AJsonNumberKeepsItsDecimalPointInACommaCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("1.5", Encoding.UTF8.GetString(DataHelper.ConvertValueToRaw("1.5", DataType.JsonNum)));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void HttpRequestHeadersAreTakenInAnyCase()
+        {
+            var stream = new MemoryStream(Encoding.ASCII.GetBytes("GET /page.html HTTP/1.1\r\ncontent-type: text/plain\r\n\r\n"));
+            var request = new HttpReader(stream).ReadRequest(new Uri("http://127.0.0.1:8080/"));
+            Assert.Equal("text/plain", request.ContentType);
         }
 
         [Fact]

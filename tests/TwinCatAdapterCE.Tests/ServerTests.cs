@@ -117,6 +117,37 @@ namespace TwinCatAdapterCE.Tests
         }
 
         [Fact]
+        public void ValuesAreLoggedWhileTheFileIsReadAndAStoppedLoggerSkipsItsPendingPeriod()
+        {
+            using (new Rig(withServer: false))
+            {
+                var tag = new TagDefinition { Id = 1, SymbolOrFormula = "MAIN.nLevel", DataType = DataType.Int16, LogType = LogType.PeriodicLogging, LogValue = 0.2f };
+                var dataFile = Path.Combine(AdapterSettings.UsedDataDirectory, "Data.txt");
+                File.WriteAllText(dataFile, "");
+                LoggedValuePersistor.Stop();
+                LoggedValuePersistor.Start();
+                using (LoggedValuePersistor.ReadLoggedValues())
+                {
+                    for (int value = 1; value <= 10; value++)
+                        LoggedValuePersistor.LogValue(tag, value, DateTime.UtcNow);
+                }
+                Assert.Contains(";1;10", File.ReadAllText(dataFile));
+
+                // The period's timer call waits for the logger while it is stopped, and then logs nothing.
+                var persisted = new List<object>();
+                var logger = TagLogger.Create(tag, (value, time) => persisted.Add(value));
+                lock (logger)
+                {
+                    logger.UpdateValue((short)1, DateTime.UtcNow, true);
+                    Thread.Sleep(500);
+                    logger.StopLogging();
+                }
+                Thread.Sleep(500);
+                Assert.Empty(persisted);
+            }
+        }
+
+        [Fact]
         public void WithoutTagConfigurationTheBackupIsLoadedAfterAMinute()
         {
             using (var rig = new Rig(withServer: false))
@@ -274,6 +305,43 @@ namespace TwinCatAdapterCE.Tests
         }
 
         [Fact]
+        public void AnAdapterStoppedAndStartedAgainReconnectsAndSendsValues()
+        {
+            using (var rig = new Rig(""))
+            {
+                var adapter = new FileAdapter(rig.DataDirectory);
+                adapter.Start();
+                try
+                {
+                    rig.Output.WaitFor("ClearSymbols");
+                    rig.Server.Execute("tags MAIN.nLevel:Int16");
+                    Rig.WaitUntil(() => adapter.NumberOfTags == 1);
+                    adapter.NotifyValueChanged("MAIN.nLevel", (short)1);
+                    rig.Output.WaitFor("TagValues: MAIN.nLevel=1");
+
+                    // Stopped while a reconnect is pending, started when the value thread has ended and the server is still away.
+                    rig.Server.Stop();
+                    Rig.WaitUntil(() => !adapter.Connected);
+                    Thread.Sleep(500);
+                    adapter.Stop();
+                    Thread.Sleep(1500);
+                    adapter.Start();
+                    rig.Server = Rig.StartServer("", 9000, rig.Output);
+                    rig.Output.WaitFor("Hello:");
+
+                    rig.Server.Execute("tags MAIN.nLevel:Int16 MAIN.bPump:Bool");
+                    Rig.WaitUntil(() => adapter.NumberOfTags == 2);
+                    adapter.NotifyValueChanged("MAIN.nLevel", (short)2);
+                    rig.Output.WaitFor("TagValues: MAIN.nLevel=2", 3);
+                }
+                finally
+                {
+                    adapter.Stop();
+                }
+            }
+        }
+
+        [Fact]
         public void FileRequestsWorkForAnAdapterWithABrowserPath()
         {
             using (var rig = new Rig(""))
@@ -295,6 +363,29 @@ namespace TwinCatAdapterCE.Tests
                     Rig.WaitUntil(() => { try { return File.ReadAllText(Path.Combine(root, "b.txt")) == "beta"; } catch (IOException) { return false; } });
                     rig.Server.Execute("file Download a.txt");
                     Assert.EndsWith("[StartMessage, EndMessage]: alpha", rig.Output.WaitFor("FileTransfer #"));
+                    rig.Server.Execute("file Upload a.txt be");
+                    Rig.WaitUntil(() => { try { return File.ReadAllText(Path.Combine(root, "a.txt")) == "be"; } catch (IOException) { return false; } });
+
+                    // A file that can't be opened gives one error, and the transfer part that follows finds no upload.
+                    rig.Server.Execute("file Upload logs text");
+                    Assert.Contains(": OperationNotAllowed ", rig.Output.WaitFor("FileError #"));
+                    Thread.Sleep(1000);
+                    Assert.DoesNotContain("FileError", rig.Output.Rest());
+
+                    // A second download replaces the first, and a cancel still reaches it after the first has ended.
+                    File.WriteAllText(Path.Combine(root, "big.txt"), new string('x', 20000000));
+                    rig.Server.Execute("file Download big.txt");
+                    int first = int.Parse(rig.Output.WaitFor("FileTransfer #").Split('#', ' ')[2]);
+                    rig.Server.Execute("file Download big.txt");
+                    rig.Output.WaitFor("FileTransfer #" + (first + 1) + " ");
+                    lock (rig.Output)
+                    {
+                        // The server prints no more, so it reads no more, and the second download waits for it.
+                        Thread.Sleep(500);
+                        rig.Server.Execute("file CancelDownload");
+                    }
+                    Thread.Sleep(5000);
+                    Assert.False(rig.Output.Rest().Contains("EndMessage"));
                     rig.Server.Execute("file Rename b.txt c.txt");
                     Rig.WaitUntil(() => File.Exists(Path.Combine(root, "c.txt")));
                     rig.Server.Execute("file Delete c.txt");

@@ -85,6 +85,7 @@ namespace Awesome.Communication.Client
             {
                 if (_reconnectTimer != null)
                     _reconnectTimer.Dispose();
+                _reconnectTimer = null;
             }
 
             #endregion
@@ -159,8 +160,11 @@ namespace Awesome.Communication.Client
         public void NotifyValueChanged(string symbolName, object value)
         {
             RegisteredTag tag;
-            if (!_registeredTags.TryGetValue(symbolName, out tag))
-                return; // not registered
+            lock (_registeredTags)
+            {
+                if (!_registeredTags.TryGetValue(symbolName, out tag))
+                    return; // not registered
+            }
 
             lock (tag)
             {
@@ -294,6 +298,8 @@ namespace Awesome.Communication.Client
             catch (Exception ex)
             {
                 Log.Warn("Connection to server could not be establised", ex);
+                if (_socket != null)
+                    _socket.Close();
                 OnConnectionInterupt();
             }
         }
@@ -517,7 +523,8 @@ namespace Awesome.Communication.Client
           }
           OnRegisterTags(tagDefinitions);
 
-          if (_sendChangedValueThread == null)
+          // After Stop and Start the old thread has ended, so a new one is started.
+          if (_sendChangedValueThread == null || !_sendChangedValueThread.IsAlive)
           {
               ThreadStart ts = new ThreadStart(CyclicSendChangedValues);
               _sendChangedValueThread = new Thread(ts);

@@ -75,7 +75,8 @@ namespace Awesome.Communication.Client
                 finally
                 {
                     FileTransferThread = null;
-                    PendingDownload = null;
+                    // A newer download may have taken its place already; that one stays.
+                    Interlocked.CompareExchange(ref PendingDownload, null, this);
                 }
             }
         }
@@ -118,7 +119,7 @@ namespace Awesome.Communication.Client
 
             public void Start()
             {
-                Stream = File.OpenWrite(Message.Path);
+                Stream = File.Create(Message.Path);
                 TimeoutTimer = new Timer(OnTimeout, null, TransferTimeout, Timeout.Infinite);
             }
 
@@ -172,7 +173,10 @@ namespace Awesome.Communication.Client
             {
                 try
                 {
-                    EndFileTransfer();
+                    lock (PendingUpload)
+                    {
+                        EndFileTransfer();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -190,26 +194,46 @@ namespace Awesome.Communication.Client
                 Adapter = cloudAdapter,
                 Message = message
             };
-            PendingUpload.Add(message.RequestIndex, upload);
+            // The timeout timer ends uploads on another thread, so every use of PendingUpload and
+            // of an upload's stream holds its lock.
+            lock (PendingUpload)
+            {
+                PendingUpload.Add(message.RequestIndex, upload);
 
-            upload.Start();
+                try
+                {
+                    upload.Start();
+                }
+                catch
+                {
+                    // A file that can't be opened leaves no entry for this index behind.
+                    PendingUpload.Remove(message.RequestIndex);
+                    throw;
+                }
+            }
         }
 
         public static void CancelUpload(FileRequestMessage message)
         {
             Upload upload;
-            if (PendingUpload.TryGetValue(message.RequestIndex, out upload))
+            lock (PendingUpload)
             {
-                upload.Cancel();
+                if (PendingUpload.TryGetValue(message.RequestIndex, out upload))
+                {
+                    upload.Cancel();
+                }
             }
         }
 
         public static void HandleFileTransfer(FileTransferMessage fileTransfer)
         {
             Upload upload;
-            if (PendingUpload.TryGetValue(fileTransfer.RequestIndex, out upload))
+            lock (PendingUpload)
             {
-                upload.HandleTransferMessage(fileTransfer);
+                if (PendingUpload.TryGetValue(fileTransfer.RequestIndex, out upload))
+                {
+                    upload.HandleTransferMessage(fileTransfer);
+                }
             }
         }
 

@@ -88,9 +88,9 @@ namespace Awesome.Communication.Client
                     return null;
                 }
 
-                // The caller owns the returned stream and must close it; while it is open, writes
-                // or deletes on the file may fail.
-                var stream = new FileStream(FilePath, FileMode.Open);
+                // The caller owns the returned stream and must close it; it only reads, so new
+                // values can still be written while it is open, but a delete may fail.
+                var stream = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 return stream;
             }

@@ -67,7 +67,7 @@ namespace Awesome.Communication.Client
 
             if (Logger != null)
             {
-                Logger.UpdateValue(value, DateTime.UtcNow, true);
+                Logger.UpdateValue(Value, DateTime.UtcNow, true);
             }
 
             // Sets the flag and returns true in one step.

@@ -363,8 +363,9 @@ namespace TwinCatAdapterCE.Tests
                     Rig.WaitUntil(() => { try { return File.ReadAllText(Path.Combine(root, "b.txt")) == "beta"; } catch (IOException) { return false; } });
                     rig.Server.Execute("file Download a.txt");
                     Assert.EndsWith("[StartMessage, EndMessage]: alpha", rig.Output.WaitFor("FileTransfer #"));
-                    rig.Server.Execute("file Upload a.txt be");
-                    Rig.WaitUntil(() => { try { return File.ReadAllText(Path.Combine(root, "a.txt")) == "be"; } catch (IOException) { return false; } });
+                    // The download sends its end before it closes a.txt, so the shorter upload goes to b.txt.
+                    rig.Server.Execute("file Upload b.txt be");
+                    Rig.WaitUntil(() => { try { return File.ReadAllText(Path.Combine(root, "b.txt")) == "be"; } catch (IOException) { return false; } });
 
                     // A file that can't be opened gives one error, and the transfer part that follows finds no upload.
                     rig.Server.Execute("file Upload logs text");
@@ -385,7 +386,7 @@ namespace TwinCatAdapterCE.Tests
                         rig.Server.Execute("file CancelDownload");
                     }
                     Thread.Sleep(5000);
-                    Assert.False(rig.Output.Rest().Contains("EndMessage"));
+                    Assert.DoesNotContain("EndMessage", rig.Output.Rest());
                     rig.Server.Execute("file Rename b.txt c.txt");
                     Rig.WaitUntil(() => File.Exists(Path.Combine(root, "c.txt")));
                     rig.Server.Execute("file Delete c.txt");

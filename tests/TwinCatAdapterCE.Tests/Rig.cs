@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -87,20 +88,45 @@ namespace TwinCatAdapterCE.Tests
     {
         private static readonly Control Control = Start();
 
+        /// <summary>
+        /// Kept open for the whole run: Xvfb resets, and refuses connections for a moment, whenever its
+        /// last client leaves, as the display lookup of System.Drawing does before WinForms opens it.
+        /// </summary>
+        private static IntPtr display;
+
+        [DllImport("libX11")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+
         private static Control Start()
         {
+            Rig.WaitUntil(() => (display = XOpenDisplay(IntPtr.Zero)) != IntPtr.Zero);
             Control control = null;
+            Exception error = null;
             var ready = new ManualResetEvent(false);
             var thread = new Thread(() =>
             {
-                control = new Control();
-                var handle = control.Handle;
-                ready.Set();
+                try
+                {
+                    control = new Control();
+                    var handle = control.Handle;
+                }
+                catch (Exception ex)
+                {
+                    // Handed to the waiting test, which would otherwise wait for ever.
+                    error = ex;
+                    return;
+                }
+                finally
+                {
+                    ready.Set();
+                }
                 Application.Run();
             });
             thread.IsBackground = true;
             thread.Start();
             ready.WaitOne();
+            if (error != null)
+                throw new InvalidOperationException("The UI thread could not start", error);
             return control;
         }
 

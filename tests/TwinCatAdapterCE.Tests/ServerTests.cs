@@ -73,7 +73,13 @@ namespace TwinCatAdapterCE.Tests
                 var adapter = rig.Connect();
                 rig.Server.Execute("tags MAIN.nLevel:Int16:ChangeLogging MAIN.fTemp:Float:DeltaLogging:0.5");
                 var backupFile = Path.Combine(rig.DataDirectory, "TagConfigBackUp.xml");
-                Func<string> readBackup = () => File.Exists(backupFile) ? File.ReadAllText(backupFile) : "";
+                // Read shared for writing, so that the adapter's next backup write isn't refused while the test reads.
+                Func<string> readBackup = () =>
+                {
+                    if (!File.Exists(backupFile)) return "";
+                    using (var reader = new StreamReader(new FileStream(backupFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                        return reader.ReadToEnd();
+                };
                 Rig.WaitUntil(() => adapter.RegisteredTagCount == 2 && readBackup().Contains("</TagConfigBackUp>"));
                 var backup = readBackup();
                 Assert.Contains("<SymbolOrFormula>MAIN.fTemp</SymbolOrFormula>", backup);
@@ -365,7 +371,8 @@ namespace TwinCatAdapterCE.Tests
                     Assert.EndsWith("[StartMessage, EndMessage]: alpha", rig.Output.WaitFor("FileTransfer #"));
                     // The download sends its end before it closes a.txt, so the shorter upload goes to b.txt.
                     rig.Server.Execute("file Upload b.txt be");
-                    Rig.WaitUntil(() => { try { return File.ReadAllText(Path.Combine(root, "b.txt")) == "be"; } catch (IOException) { return false; } });
+                    // b.txt is read only once it has the new length, so the test never holds it while the upload creates it.
+                    Rig.WaitUntil(() => { try { return new FileInfo(Path.Combine(root, "b.txt")).Length == 2 && File.ReadAllText(Path.Combine(root, "b.txt")) == "be"; } catch (IOException) { return false; } });
 
                     // A file that can't be opened gives one error, and the transfer part that follows finds no upload.
                     rig.Server.Execute("file Upload logs text");

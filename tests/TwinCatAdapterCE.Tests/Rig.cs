@@ -88,18 +88,14 @@ namespace TwinCatAdapterCE.Tests
     {
         private static readonly Control Control = Start();
 
-        /// <summary>
-        /// Kept open for the whole run: Xvfb resets, and refuses connections for a moment, whenever its
-        /// last client leaves, as the display lookup of System.Drawing does before WinForms opens it.
-        /// </summary>
-        private static IntPtr display;
-
         [DllImport("libX11")]
         private static extern IntPtr XOpenDisplay(IntPtr name);
 
         private static Control Start()
         {
-            Rig.WaitUntil(() => (display = XOpenDisplay(IntPtr.Zero)) != IntPtr.Zero);
+            // A connection that is never closed: Xvfb resets, and refuses connections for a moment, whenever
+            // its last client leaves, as the display lookup of System.Drawing does before WinForms opens it.
+            Rig.WaitUntil(() => XOpenDisplay(IntPtr.Zero) != IntPtr.Zero);
             Control control = null;
             Exception error = null;
             var ready = new ManualResetEvent(false);

@@ -365,14 +365,16 @@ namespace TwinCatAdapterCE.Tests
                     rig.Server.Execute("file Browse");
                     Assert.EndsWith(": ../ (0), logs/ (0), a.txt (5 bytes)", rig.Output.WaitFor("FileBrowse #"));
 
+                    // b.txt is read only once it has the new length, so the test never holds it while an upload creates it.
+                    var uploaded = Path.Combine(root, "b.txt");
+                    Func<string, bool> uploadedHolds = text => { try { return new FileInfo(uploaded).Length == text.Length && File.ReadAllText(uploaded) == text; } catch (IOException) { return false; } };
                     rig.Server.Execute("file Upload b.txt beta");
-                    Rig.WaitUntil(() => { try { return File.ReadAllText(Path.Combine(root, "b.txt")) == "beta"; } catch (IOException) { return false; } });
+                    Rig.WaitUntil(() => uploadedHolds("beta"));
                     rig.Server.Execute("file Download a.txt");
                     Assert.EndsWith("[StartMessage, EndMessage]: alpha", rig.Output.WaitFor("FileTransfer #"));
                     // The download sends its end before it closes a.txt, so the shorter upload goes to b.txt.
                     rig.Server.Execute("file Upload b.txt be");
-                    // b.txt is read only once it has the new length, so the test never holds it while the upload creates it.
-                    Rig.WaitUntil(() => { try { return new FileInfo(Path.Combine(root, "b.txt")).Length == 2 && File.ReadAllText(Path.Combine(root, "b.txt")) == "be"; } catch (IOException) { return false; } });
+                    Rig.WaitUntil(() => uploadedHolds("be"));
 
                     // A file that can't be opened gives one error, and the transfer part that follows finds no upload.
                     rig.Server.Execute("file Upload logs text");

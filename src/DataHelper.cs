@@ -148,7 +148,8 @@ namespace Awesome
 
         /// <summary>
         /// Clamps the value to the type's range. The bounds come back in their own type and a 64-bit
-        /// integer in range comes back as it is, since a double can't hold every one of them.
+        /// integer in range comes back as it is, since a double can't hold every one of them, and
+        /// one that rounds up to the upper bound is compared exactly.
         /// </summary>
         static object BoxValue(object value, object minValue, object maxValue)
         {
@@ -157,9 +158,9 @@ namespace Awesome
             {
                 return minValue;
             }
-            else if (doubleValue > Convert.ToDouble(maxValue))
+            else if (doubleValue >= Convert.ToDouble(maxValue))
             {
-                return maxValue;
+                return (value is long || value is ulong) && Convert.ToDecimal(value) < Convert.ToDecimal(maxValue) ? value : maxValue;
             }
             return value is long || value is ulong ? value : doubleValue;
         }

@@ -93,20 +93,22 @@ namespace TwinCatAdapterCE.Tests
                 using (var rig = new Rig())
                 {
                     var adapter = rig.Connect();
-                    rig.Server.Execute("tags MAIN.nLevel:Int16 MAIN.missing:Int32 MAIN.aPoints[2].y:Int16 MAIN.sText:String MAIN.nLint:Int64");
+                    rig.Server.Execute("tags MAIN.nLevel:Int16 MAIN.missing:Int32 MAIN.aPoints[2].y:Int16 MAIN.sText:String MAIN.nLint:Int64 MAIN.nUlint:Int64");
 
-                    Assert.EndsWith("TagValues: MAIN.nLevel=42, MAIN.aPoints[2].y=40, MAIN.sText=Hello, MAIN.nLint=-9000000000", rig.Output.WaitFor("TagValues:"));
-                    Assert.Equal(4, adapter.RegisteredTagCount);
-                    Assert.Equal(5, adapter.NumberOfTags);
+                    Assert.EndsWith("TagValues: MAIN.nLevel=42, MAIN.aPoints[2].y=40, MAIN.sText=Hello, MAIN.nLint=-9000000000, MAIN.nUlint=18000000000", rig.Output.WaitFor("TagValues:"));
+                    Assert.Equal(5, adapter.RegisteredTagCount);
+                    Assert.Equal(6, adapter.NumberOfTags);
                     Assert.Contains(log, line => line.Contains("ERROR Error regisering the following tag: MAIN.missing"));
 
                     rig.EditPlc("Value=\"42\"", "Value=\"43\"");
                     Assert.EndsWith("TagValues: MAIN.nLevel=43", rig.Output.WaitFor("TagValues:", 3));
                     rig.EditPlc("Value=\"-9000000000\"", "Value=\"9223372036854775807\"");
                     Assert.EndsWith("TagValues: MAIN.nLint=9223372036854775807", rig.Output.WaitFor("TagValues:", 3));
+                    rig.EditPlc("Value=\"18000000000\"", "Value=\"9223372036854775808\"");
+                    Assert.EndsWith("TagValues: MAIN.nUlint=9223372036854775807", rig.Output.WaitFor("TagValues:", 3));
 
                     rig.EditPlc("<Symbol Name=\"MAIN.sText\"", "<Symbol Name=\"MAIN.sRenamed\"");
-                    Rig.WaitUntil(() => adapter.RegisteredTagCount == 3);
+                    Rig.WaitUntil(() => adapter.RegisteredTagCount == 4);
                     Assert.Contains(log, line => line.Contains("WARN  Registration for MAIN.sText got invalid"));
                 }
             }

@@ -154,15 +154,16 @@ namespace Awesome
         static object BoxValue(object value, object minValue, object maxValue)
         {
             double doubleValue = Convert.ToDouble(value);
+            bool is64BitInteger = value is long || value is ulong;
             if (doubleValue < Convert.ToDouble(minValue))
             {
                 return minValue;
             }
             else if (doubleValue >= Convert.ToDouble(maxValue))
             {
-                return (value is long || value is ulong) && Convert.ToDecimal(value) < Convert.ToDecimal(maxValue) ? value : maxValue;
+                return is64BitInteger && Convert.ToDecimal(value) < Convert.ToDecimal(maxValue) ? value : maxValue;
             }
-            return value is long || value is ulong ? value : doubleValue;
+            return is64BitInteger ? value : doubleValue;
         }
     }
 }

@@ -11,7 +11,7 @@ using Xunit;
 namespace TwinCatAdapterCE.Tests
 {
     /// <summary>
-    /// The program and its window (J1-J6), with the Windows CE stand-ins.
+    /// The program and its window, with the Windows CE stand-ins.
     /// </summary>
     public class ProgramTests
     {

@@ -15,7 +15,7 @@ using Xunit;
 namespace TwinCatAdapterCE.Tests
 {
     /// <summary>
-    /// The server side (J11-J21): CloudAdapter against the server stand-in.
+    /// The server side: CloudAdapter against the server stand-in.
     /// </summary>
     public class ServerTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace TwinCatAdapterCE.Tests
 {
     /// <summary>
-    /// The TwinCAT side (J7-J10): Adapter over the PLC stand-in, seen from the server stand-in.
+    /// The TwinCAT side: Adapter over the PLC stand-in, seen from the server stand-in.
     /// </summary>
     public class TwinCatTests
     {

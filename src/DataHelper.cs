@@ -63,7 +63,7 @@ namespace Awesome
 
         static bool IsValueType(DataType dataType)
         {
-            return (byte)dataType < 98;
+            return dataType < DataType.ParamList;
         }
 
         public static byte[] ConvertValueToRaw(object value, DataType dataType)

@@ -74,7 +74,7 @@ namespace Awesome
 					LogCurrentValue();
 					// One-shot timer; PeriodicLogValue stops it, so the next change starts a new
 					// one.
-					_periodTimer = new Timer(PeriodicLogValue, null, GetDueTime(), -1);
+					_periodTimer = new Timer(PeriodicLogValue, null, GetDueTime(), Timeout.Infinite);
 				}
 				_currentValue = value;
 			}

@@ -14,7 +14,7 @@ namespace Awesome.Communication
     [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling")]
     public abstract class CommunicatorBase : IChannelBase
     {
-        private byte[] _dataBuffer = new byte[4096];
+        private byte[] _dataBuffer = new byte[Constants.MaxMessageSize];
         private int _dataOffset;
 
         protected byte[] _cryptoBuffer = new byte[1024];
@@ -157,8 +157,8 @@ namespace Awesome.Communication
                 _lastReceived = DateTime.UtcNow;
 
                 var usedCryptoBuffer = _cryptoOffset + received;
-                var blockCount = ((int)(usedCryptoBuffer / 16));
-                var size = blockCount * 16;
+                var blockCount = ((int)(usedCryptoBuffer / Constants.MessageBlockSize));
+                var size = blockCount * Constants.MessageBlockSize;
 
                 var decryptedBytes = 0;
                 if (size > 0)
@@ -214,9 +214,9 @@ namespace Awesome.Communication
                 if (size <= 0)
                     return false;
 
-                if ((size % 16) > 0)
+                if ((size % Constants.MessageBlockSize) > 0)
                 {
-                    size += (int)(16 - (size % 16));
+                    size += (int)(Constants.MessageBlockSize - (size % Constants.MessageBlockSize));
                     stream.SetLength(size);
                 }
 

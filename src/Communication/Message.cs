@@ -196,7 +196,7 @@ namespace Awesome.Communication
         {
             var bodyEndPosition = stream.Position;
 
-            var messageLength = (UInt16)(bodyEndPosition - bodyStartPosition + 4);
+            var messageLength = (UInt16)(bodyEndPosition - bodyStartPosition + MessageHeader.HeaderLength);
 
             stream.Position = bodyStartPosition - 2;
             writer.Write(messageLength);

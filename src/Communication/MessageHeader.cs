@@ -24,7 +24,7 @@ namespace Awesome.Communication
             instance.TransactionType = (MessageTransactionType)reader.ReadByte();
             instance.MessageType = (MessageType)reader.ReadByte();
             instance.MessageSize = reader.ReadUInt16();
-            if (instance.MessageType == 0)
+            if (instance.MessageType == MessageType.None)
             {
                 Log.Info("Got message with type 0 and length {0} from {1}. This may not happen!", instance.MessageSize, sender);
             }

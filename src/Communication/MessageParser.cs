@@ -22,16 +22,16 @@ namespace Awesome.Communication
 		{
 			var stream = new MemoryStream(buffer);
 			var reader = new BinaryReader(stream, Constants.Encoding);
-			while (stream.Position + 4 <= length)
+			while (stream.Position + MessageHeader.HeaderLength <= length)
 			{
 				MessageHeader header = MessageHeader.Parse(reader, sender);
-				int newPosition = Convert.ToInt32(stream.Position - 4 + header.MessageSize);
+				int newPosition = Convert.ToInt32(stream.Position - MessageHeader.HeaderLength + header.MessageSize);
 				// Returns the start of the incomplete message so the caller keeps these bytes for
 				// the next read.
-				if (newPosition > length) { return (int)(stream.Position - 4); } // incomplete message
+				if (newPosition > length) { return (int)(stream.Position - MessageHeader.HeaderLength); } // incomplete message
 
 				Message message;
-				bool isStartMessage = header.TransactionType == 0
+				bool isStartMessage = header.TransactionType == MessageTransactionType.SingleMessage
 					|| header.TransactionType == MessageTransactionType.StartMessage;
 				if (isStartMessage) { message = Message.Parse(reader, header); }
 				else if (_openTransactions.TryGetValue(header.MessageType, out message))
@@ -55,10 +55,10 @@ namespace Awesome.Communication
 				HandleMessage(message, header);
 				// After a finished message, the remaining byte count is rounded down to a multiple
 				// of 16: 40 left skips 8.
-				if (header.TransactionType == MessageTransactionType.EndPart || header.TransactionType == 0)
+				if (header.TransactionType == MessageTransactionType.EndPart || header.TransactionType == MessageTransactionType.SingleMessage)
 				{
 					// adding padding to next message start
-					stream.Position += (length - stream.Position) % 16; 
+					stream.Position += (length - stream.Position) % Constants.MessageBlockSize; 
 				}
 			}
 			return (int)stream.Position;
@@ -68,7 +68,7 @@ namespace Awesome.Communication
 		{
 			if (message == null) { return; }
 
-			if (header.TransactionType == 0 || header.TransactionType == MessageTransactionType.EndPart)
+			if (header.TransactionType == MessageTransactionType.SingleMessage || header.TransactionType == MessageTransactionType.EndPart)
 			{
 				RaiseMessageEvent(message);
 				if (header.TransactionType == MessageTransactionType.EndPart)

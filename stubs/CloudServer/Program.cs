@@ -1,6 +1,7 @@
 // Console front of the cloud server stand-in (see Server.cs).
 // Arguments: password (empty or "-" for none), port (default 9000). One command a line on stdin.
 using System;
+using Awesome;
 
 namespace CloudServer
 {
@@ -9,7 +10,7 @@ namespace CloudServer
         static void Main(string[] args)
         {
             string password = args.Length > 0 && args[0] != "-" ? args[0] : string.Empty;
-            int port = args.Length > 1 ? int.Parse(args[1]) : 9000;
+            int port = args.Length > 1 ? int.Parse(args[1]) : Constants.CommunicationPort;
 
             var server = new Server(password, port, Console.Out);
             server.Start();

@@ -156,7 +156,7 @@ namespace TwinCatAdapterCE.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plc.xml"), PlcFile);
             Environment.SetEnvironmentVariable("TWINCAT_PLC", PlcFile);
             if (withServer)
-                Server = StartServer(serverPassword, 9000, Output);
+                Server = StartServer(serverPassword, Constants.CommunicationPort, Output);
         }
 
         public static Server StartServer(string password, int port, TextWriter output, int pingInterval = Server.PingInterval)

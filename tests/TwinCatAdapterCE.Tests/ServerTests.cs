@@ -24,7 +24,7 @@ namespace TwinCatAdapterCE.Tests
         {
             using (var rig = new Rig(withServer: false))
             {
-                rig.Server = Rig.StartServer("secret", 9000, rig.Output, Timeout.Infinite);
+                rig.Server = Rig.StartServer("secret", Constants.CommunicationPort, rig.Output, Timeout.Infinite);
                 AdapterSettings.Instance.LocalVisu = "localhost:8080;127.0.0.1:8081/visu";
                 rig.StartAdapter(Rig.PasswordHash);
                 Assert.Matches("^Hello: project 123, MAC ([0-9A-F]{2}-){5}[0-9A-F]{2}, connector Beckhoff 1.0.0.0, vendor Beckhoff, " +
@@ -33,7 +33,7 @@ namespace TwinCatAdapterCE.Tests
 
                 rig.Server.Stop();
                 Rig.WaitUntil(() => !rig.Adapter.Connected);
-                rig.Server = Rig.StartServer("secret", 9000, rig.Output, Timeout.Infinite);
+                rig.Server = Rig.StartServer("secret", Constants.CommunicationPort, rig.Output, Timeout.Infinite);
                 rig.Output.WaitFor("Hello:");
                 rig.Output.WaitFor("Symbols (");
                 Assert.True(rig.Adapter.Connected && rig.Adapter.Authentificated);
@@ -112,7 +112,7 @@ namespace TwinCatAdapterCE.Tests
                 }
                 Assert.True(File.Exists(dataFile));
 
-                rig.Server = Rig.StartServer("secret", 9000, rig.Output);
+                rig.Server = Rig.StartServer("secret", Constants.CommunicationPort, rig.Output);
                 var logged = rig.Output.WaitFor("LoggedValues:");
                 Assert.Contains(";1;42 | ", logged);
                 Assert.EndsWith(";1;54", logged);
@@ -332,7 +332,7 @@ namespace TwinCatAdapterCE.Tests
                     adapter.Stop();
                     Thread.Sleep(1500);
                     adapter.Start();
-                    rig.Server = Rig.StartServer("", 9000, rig.Output);
+                    rig.Server = Rig.StartServer("", Constants.CommunicationPort, rig.Output);
                     rig.Output.WaitFor("Hello:");
 
                     rig.Server.Execute("tags MAIN.nLevel:Int16 MAIN.bPump:Bool");

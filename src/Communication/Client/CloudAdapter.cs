@@ -56,7 +56,7 @@ namespace Awesome.Communication.Client
                 if (IsActive)
                     return;
 
-                _reconnectTimer = new Timer(OnReconnect, targetMethod, 5000, -1);
+                _reconnectTimer = new Timer(OnReconnect, targetMethod, 5000, Timeout.Infinite);
             }
 
             private void OnReconnect(object state)
@@ -275,7 +275,7 @@ namespace Awesome.Communication.Client
                 catch (SocketException)
                 {
                     // switch port. maybe we are behind a firewall
-                    _socket.Connect(new IPEndPoint(ep.Address, 587));
+                    _socket.Connect(new IPEndPoint(ep.Address, Constants.CommunicationPortAlt));
                     Log.Info("Switched to alternative port, because standard port seems to be blocked");
                 }
                 StartSecureCommunication();
@@ -352,7 +352,7 @@ namespace Awesome.Communication.Client
             foreach (IPAddress ipAdd in he.AddressList)
             {
                 if (ipAdd.AddressFamily == AddressFamily.InterNetwork)
-                    return new IPEndPoint(ipAdd, 9000);
+                    return new IPEndPoint(ipAdd, Constants.CommunicationPort);
             }
             throw new Exception("No valid IPv4 Adress found. Hostname could not be resolved: " + he.HostName);
         }

@@ -125,7 +125,7 @@ namespace Awesome
 		protected DateTime GetLogTime()
 		{
 			DateTime nowUtc = DateTime.UtcNow;
-			var timeFrame = TimeSpan.FromSeconds((double)Tag.LogValue.Value);
+			var timeFrame = TimeSpan.FromSeconds(Tag.LogValue.Value);
 			long oldCountOfTimeframes = nowUtc.Ticks % timeFrame.Ticks;
 			// Rounds to the nearest frame so an early or late timer still lands on the boundary:
 			// at 9.990 s with a 10 s frame it gives 10.000 s.
@@ -138,7 +138,7 @@ namespace Awesome
 		private DateTime GetPreviousLogTime()
 		{
 			DateTime nowUtc = DateTime.UtcNow;
-			var timeFrame = TimeSpan.FromSeconds((double)Tag.LogValue.Value);
+			var timeFrame = TimeSpan.FromSeconds(Tag.LogValue.Value);
 			long oldCountOfTimeframes = nowUtc.Ticks % timeFrame.Ticks;
 			long newTicks = nowUtc.Ticks - oldCountOfTimeframes;
 			return new DateTime(newTicks);

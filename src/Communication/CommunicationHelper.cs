@@ -18,21 +18,16 @@ namespace Awesome.Communication
             GetAdaptersInfo(null, ref outBufLen);
 
             // Allocating byte array
-            var adapterInfoBytes = new byte[(int)outBufLen];
+            var adapterInfoBytes = new byte[outBufLen];
 
             // Calling the function second time to get the needed _macBytes  
             var result = GetAdaptersInfo(adapterInfoBytes, ref outBufLen);
             if (result == 0)
             {
-                string hexString = "";
-
                 // The structure starts with a pointer, so in a 64-bit process the length and the
                 // address lie 4 bytes further on.
                 int offset = 400 + IntPtr.Size - 4;
                 int length = BitConverter.ToInt32(adapterInfoBytes, offset);
-
-                hexString = BitConverter.ToString(adapterInfoBytes, offset + 4, length);
-                hexString = hexString.Replace("-", ":");
 
                 var r = new byte[length];
                 for (int i = 0; i < length; i++)

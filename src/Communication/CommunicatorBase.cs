@@ -75,7 +75,7 @@ namespace Awesome.Communication
 
         protected virtual Security.KeyExchangeResult PerformKeyExchange()
         {
-            _socket.Send(BitConverter.GetBytes((int)1));
+            _socket.Send(BitConverter.GetBytes(1));
 
             return DefaultKeyExchange.Perform(_socket);
         }
@@ -157,16 +157,16 @@ namespace Awesome.Communication
                 _lastReceived = DateTime.UtcNow;
 
                 var usedCryptoBuffer = _cryptoOffset + received;
-                var blockCount = ((int)(usedCryptoBuffer / Constants.MessageBlockSize));
+                var blockCount = usedCryptoBuffer / Constants.MessageBlockSize;
                 var size = blockCount * Constants.MessageBlockSize;
 
                 var decryptedBytes = 0;
                 if (size > 0)
                 {
-                    decryptedBytes = _decryptor.TransformBlock(this._cryptoBuffer, 0, size, this._dataBuffer, (int)_dataOffset);
+                    decryptedBytes = _decryptor.TransformBlock(this._cryptoBuffer, 0, size, this._dataBuffer, _dataOffset);
                 }
 
-                usedDataBufferSpace = (int)(_dataOffset + decryptedBytes);
+                usedDataBufferSpace = _dataOffset + decryptedBytes;
                 var parsedBytes = this._parser.Parse(this._dataBuffer, usedDataBufferSpace, this.GetPartnerName());
 
                 _dataOffset = MessageParser.CopyUnProcessedToBeginning(this._dataBuffer, parsedBytes, usedDataBufferSpace);
@@ -216,7 +216,7 @@ namespace Awesome.Communication
 
                 if ((size % Constants.MessageBlockSize) > 0)
                 {
-                    size += (int)(Constants.MessageBlockSize - (size % Constants.MessageBlockSize));
+                    size += Constants.MessageBlockSize - (size % Constants.MessageBlockSize);
                     stream.SetLength(size);
                 }
 

@@ -344,7 +344,7 @@ namespace Awesome.Communication.Client
             if (_switchMessage != null)
             {
                 hostIpAddress = new IPAddress(_switchMessage.NewAddress);
-                return new IPEndPoint(hostIpAddress, (int) _switchMessage.NewPort);
+                return new IPEndPoint(hostIpAddress, _switchMessage.NewPort);
             }
 
 
@@ -526,8 +526,7 @@ namespace Awesome.Communication.Client
           // After Stop and Start the old thread has ended, so a new one is started.
           if (_sendChangedValueThread == null || !_sendChangedValueThread.IsAlive)
           {
-              ThreadStart ts = new ThreadStart(CyclicSendChangedValues);
-              _sendChangedValueThread = new Thread(ts);
+              _sendChangedValueThread = new Thread(CyclicSendChangedValues);
               _sendChangedValueThread.Start();
           }
 

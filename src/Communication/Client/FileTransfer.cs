@@ -258,7 +258,7 @@ namespace Awesome.Communication.Client
                         Name = item.Name,
                         IsFolder = true,
                         LastWriteTime = item.LastWriteTime,
-                        ChildrenCount = item.GetDirectories().Length + item.GetFiles().Length
+                        ChildrenCount = children
                     };
                 }
             }

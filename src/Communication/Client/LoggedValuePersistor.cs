@@ -90,9 +90,7 @@ namespace Awesome.Communication.Client
 
                 // The caller owns the returned stream and must close it; it only reads, so new
                 // values can still be written while it is open, but a delete may fail.
-                var stream = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-
-                return stream;
+                return new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
             catch (Exception ex)
             {

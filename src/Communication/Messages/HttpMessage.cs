@@ -77,7 +77,7 @@ namespace Awesome.Communication.Messages
 
         internal static HttpMessage CreateErrorMessage(uint number)
         {
-            var msg = new HttpMessage(number) { MessageNumber = number };
+            var msg = new HttpMessage(number);
 
             var writer = new StreamWriter(msg.Stream);
 

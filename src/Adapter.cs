@@ -582,13 +582,13 @@ namespace Awesome
                         }
                     }
                     //Remove all remaining
-                    foreach (string removeReg_ in removeReg)
+                    foreach (string symbolName in removeReg)
                     {
                         // If deleting a handle throws anything other than ClientRemoveHash, the
                         // exception leaves this loop. The remaining entries then stay in
                         // TcRegistrations.
-                        SaveDeleteDeviceNotification(TcRegistrations[removeReg_]);
-                        TcRegistrations.Remove(removeReg_);
+                        SafeDeleteDeviceNotification(TcRegistrations[symbolName]);
+                        TcRegistrations.Remove(symbolName);
                     }
                 }
             }
@@ -601,7 +601,7 @@ namespace Awesome
         /// Removes the device notification
         /// </summary>
         /// <param name="notificationHandle">The nofication handle to delete</param>
-        private void SaveDeleteDeviceNotification(int notificationHandle)
+        private void SafeDeleteDeviceNotification(int notificationHandle)
         {
             try
             {
@@ -627,17 +627,17 @@ namespace Awesome
             {
                 // The state is always the AdsInvalidNotificationException passed on from
                 // TcClient_AdsNotificationError.
-                var nex = state as AdsInvalidNotificationException;
+                var invalidNotification = state as AdsInvalidNotificationException;
                 lock (TcRegistrations)
                 {
                     //Select all registrations that shoudlnt be there anymore
                     foreach (var kv in TcRegistrations)
                     {
-                        if (kv.Value == nex.Handle)
+                        if (kv.Value == invalidNotification.Handle)
                         {
                             Log.Warn("Registration for {0} got invalid and must be removed", kv.Key);
                             //Remove device registration
-                            TcClient.DeleteDeviceNotification(nex.Handle);
+                            TcClient.DeleteDeviceNotification(invalidNotification.Handle);
                             TcRegistrations.Remove(kv.Key);
                             // The loop breaks right after the Remove call, because changing a
                             // Dictionary while enumerating it throws on the next MoveNext.

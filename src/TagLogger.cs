@@ -126,12 +126,12 @@ namespace Awesome
 		{
 			DateTime nowUtc = DateTime.UtcNow;
 			var timeFrame = TimeSpan.FromSeconds(Tag.LogValue.Value);
-			long oldCountOfTimeframes = nowUtc.Ticks % timeFrame.Ticks;
+			long ticksIntoFrame = nowUtc.Ticks % timeFrame.Ticks;
 			// Rounds to the nearest frame so an early or late timer still lands on the boundary:
 			// at 9.990 s with a 10 s frame it gives 10.000 s.
-			bool isRightToNextFrame = oldCountOfTimeframes > timeFrame.Ticks / 2;
-			long newSizeOfTimeFrames = isRightToNextFrame ? timeFrame.Ticks : 0;
-			long newTicks = nowUtc.Ticks + newSizeOfTimeFrames - oldCountOfTimeframes;
+			bool isCloserToNextFrame = ticksIntoFrame > timeFrame.Ticks / 2;
+			long ticksToAdd = isCloserToNextFrame ? timeFrame.Ticks : 0;
+			long newTicks = nowUtc.Ticks + ticksToAdd - ticksIntoFrame;
 			return new DateTime(newTicks, nowUtc.Kind);
 		}
 
@@ -139,8 +139,8 @@ namespace Awesome
 		{
 			DateTime nowUtc = DateTime.UtcNow;
 			var timeFrame = TimeSpan.FromSeconds(Tag.LogValue.Value);
-			long oldCountOfTimeframes = nowUtc.Ticks % timeFrame.Ticks;
-			long newTicks = nowUtc.Ticks - oldCountOfTimeframes;
+			long ticksIntoFrame = nowUtc.Ticks % timeFrame.Ticks;
+			long newTicks = nowUtc.Ticks - ticksIntoFrame;
 			return new DateTime(newTicks);
 		}
 

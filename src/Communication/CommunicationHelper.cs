@@ -29,12 +29,12 @@ namespace Awesome.Communication
                 int offset = 400 + IntPtr.Size - 4;
                 int length = BitConverter.ToInt32(adapterInfoBytes, offset);
 
-                var r = new byte[length];
+                var macBytes = new byte[length];
                 for (int i = 0; i < length; i++)
                 {
-                    r[i] = adapterInfoBytes[i + offset + 4];
+                    macBytes[i] = adapterInfoBytes[i + offset + 4];
                 }
-                return r;
+                return macBytes;
             }
 
             return null;

@@ -51,17 +51,17 @@ namespace Awesome.Communication
         {
             this.KeyExchangeResult = PerformKeyExchange();
 
-            var modifier = Rijndael.Create();
-            modifier.Mode = System.Security.Cryptography.CipherMode.CBC;
-            modifier.KeySize = 128;
-            modifier.BlockSize = 128;
-            modifier.Padding = System.Security.Cryptography.PaddingMode.Zeros;
+            var rijndael = Rijndael.Create();
+            rijndael.Mode = System.Security.Cryptography.CipherMode.CBC;
+            rijndael.KeySize = 128;
+            rijndael.BlockSize = 128;
+            rijndael.Padding = System.Security.Cryptography.PaddingMode.Zeros;
 
-            modifier.Key = KeyExchangeResult.CryptoKey;
-            modifier.IV = KeyExchangeResult.IV;
+            rijndael.Key = KeyExchangeResult.CryptoKey;
+            rijndael.IV = KeyExchangeResult.IV;
 
-            this._decryptor = modifier.CreateDecryptor();
-            this._encryptor = modifier.CreateEncryptor();
+            this._decryptor = rijndael.CreateDecryptor();
+            this._encryptor = rijndael.CreateEncryptor();
 
 
             this._connectedSince = DateTime.UtcNow;

@@ -26,10 +26,10 @@ namespace Awesome.Communication
                 return new byte[20];
             }
 
-            var sha256Hasher = SHA1.Create();
+            var sha1Hasher = SHA1.Create();
             var passwordBytes = Constants.Encoding.GetBytes(password);
 
-            return sha256Hasher.ComputeHash(passwordBytes);
+            return sha1Hasher.ComputeHash(passwordBytes);
         }
     }
 }

@@ -15,8 +15,8 @@ namespace Awesome.Communication
         {
             _messageTypeDict = new Dictionary<MessageType, Type>();
 
-            var inst = typeof(Message).Assembly;
-            foreach (var type in inst.GetTypes())
+            var assembly = typeof(Message).Assembly;
+            foreach (var type in assembly.GetTypes())
             {
                 if (!type.IsAbstract && typeof(Message).IsAssignableFrom(type))
                 {

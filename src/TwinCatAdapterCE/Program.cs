@@ -85,9 +85,9 @@ namespace TwinCatAdapterCE
             {
                 lock (DebugOutputPath)
                 {
-                    using (var local = new StreamWriter(DebugOutputPath, true))
+                    using (var writer = new StreamWriter(DebugOutputPath, true))
                     {
-                        local.WriteLine(e.ToString());
+                        writer.WriteLine(e.ToString());
                     }
                 }
             }

@@ -348,13 +348,13 @@ namespace Awesome.Communication.Client
             }
 
 
-            IPHostEntry he = GetServerHostEntry();
-            foreach (IPAddress ipAdd in he.AddressList)
+            IPHostEntry hostEntry = GetServerHostEntry();
+            foreach (IPAddress address in hostEntry.AddressList)
             {
-                if (ipAdd.AddressFamily == AddressFamily.InterNetwork)
-                    return new IPEndPoint(ipAdd, Constants.CommunicationPort);
+                if (address.AddressFamily == AddressFamily.InterNetwork)
+                    return new IPEndPoint(address, Constants.CommunicationPort);
             }
-            throw new Exception("No valid IPv4 Adress found. Hostname could not be resolved: " + he.HostName);
+            throw new Exception("No valid IPv4 Adress found. Hostname could not be resolved: " + hostEntry.HostName);
         }
 
         private IPHostEntry GetServerHostEntry()
@@ -759,11 +759,11 @@ namespace Awesome.Communication.Client
           }
           catch (Exception ex)
           {
-              FileErrorMessage message2 = new FileErrorMessage();
-              message2.RequestIndex = message.RequestIndex;
-              message2.ErrorDescription = ex.Message;
-              message2.Error = FromException(ex);
-              Send(message2);
+              FileErrorMessage errorResponse = new FileErrorMessage();
+              errorResponse.RequestIndex = message.RequestIndex;
+              errorResponse.ErrorDescription = ex.Message;
+              errorResponse.Error = FromException(ex);
+              Send(errorResponse);
           }
       }
 

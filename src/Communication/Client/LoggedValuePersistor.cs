@@ -132,11 +132,11 @@ namespace Awesome.Communication.Client
                     return;
                 }
 
-                using (TextWriter stream = new StreamWriter(FilePath, true, Constants.Encoding))
+                using (TextWriter writer = new StreamWriter(FilePath, true, Constants.Encoding))
                 {
                     foreach (String value in _valueBuffer)
                     {
-                        stream.WriteLine(value);
+                        writer.WriteLine(value);
                     }
                 }
             }

@@ -14,7 +14,7 @@ namespace Awesome.Communication
     [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling")]
     public abstract class CommunicatorBase : IChannelBase
     {
-        private byte[] _dataBuffer = new byte[Constants.MaxMessageSize];
+        private byte[] _dataBuffer = new byte[4096];
         private int _dataOffset;
 
         protected byte[] _cryptoBuffer = new byte[1024];
